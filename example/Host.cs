@@ -20,13 +20,13 @@ public static class Host
     }
     // A DROPFILES block as the shell makes it: the offset of the path list (20), a point, the
     // non-client flag and the wide flag, then each path ended by a zero and one more zero.
-    public static IntPtr Drop(IntPtr hwnd, params string[] paths)
+    public static void Drop(IntPtr hwnd, params string[] paths)
     {
         byte[] list = Encoding.Unicode.GetBytes(string.Join("\0", paths) + "\0\0");
         IntPtr hDrop = Marshal.AllocHGlobal(20 + list.Length);
         Marshal.Copy(new int[] { 20, 0, 0, 0, 1 }, 0, hDrop, 5);
         Marshal.Copy(list, 0, hDrop + 20, list.Length);
-        return SendMessageW(hwnd, Platform.WM_DROPFILES, hDrop, IntPtr.Zero);
+        SendMessageW(hwnd, Platform.WM_DROPFILES, hDrop, IntPtr.Zero);
     }
     public static void Main(string[] args)
     {
