@@ -53,6 +53,10 @@ public static class Platform
     }
     public static void SetAcceptFile(IntPtr hwnd, Action<String[]> acceptFiles)    
     {
+        // A second hook for the same window is refused before the window is touched, so the first
+        // saved old procedure is kept and the window stays on the delegate that hookinfos holds.
+        if (hookinfos.ContainsKey(hwnd))
+            throw new ArgumentException("hwnd is already hooked", "hwnd");
         Int64 dwExStyle = GetWindowLongPtr(hwnd, GWL_EXSTYLE).ToInt64();
         dwExStyle |= WS_EX_ACCEPTFILES;
         UnityEngine.Debug.Log("GetWindowLongPtr=" + dwExStyle + ", error=" + GetLastError());
@@ -65,8 +69,6 @@ public static class Platform
         // still calls it as the window procedure.
         hookinfo.oldwndproc = SetWindowLongPtr(hwnd, GWL_WNDPROC, hookinfo.newwndproc);
         UnityEngine.Debug.Log("oldwndproc=" + (hookinfo.oldwndproc)?.ToString() + ", error=" + GetLastError());
-        // Dictionary.Add throws on a second hook for the same window, which keeps the first saved
-        // old procedure from being lost.
         hookinfos.Add(hwnd, hookinfo);
     }
     public static void UnsetAcceptFile()

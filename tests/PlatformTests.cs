@@ -79,6 +79,8 @@ public class PlatformTests
         Platform.SetAcceptFile(hwnd, null);
         Host.Drop(hwnd, "a.txt");
         Assert.Single(recorded);
+        IntPtr hooked = GetWindowLongPtrW(hwnd, Platform.GWL_WNDPROC);
         Assert.Throws<ArgumentException>(() => Platform.SetAcceptFile(hwnd, dropped.AddRange));
+        Assert.Equal(hooked, GetWindowLongPtrW(hwnd, Platform.GWL_WNDPROC));
     }
 }
