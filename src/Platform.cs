@@ -6,7 +6,7 @@ public static class Platform
 {
     [DllImport("shell32.dll", EntryPoint = "DragQueryFileW")]
     static extern unsafe uint DragQueryFile(
-      IntPtr HDROP, int UINT, void* lpStr, int ch);
+      IntPtr hDrop, int iFile, void* lpStr, int ch);
     [DllImport("shell32.dll")]
     static extern void DragFinish(IntPtr hDrop);
 
