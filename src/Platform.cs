@@ -60,8 +60,8 @@ public static class Platform
         Int64 dwExStyle = GetWindowLongPtr(hwnd, GWL_EXSTYLE).ToInt64();
         dwExStyle |= WS_EX_ACCEPTFILES;
         UnityEngine.Debug.Log("GetWindowLongPtr=" + dwExStyle + ", error=" + GetLastError());
-        IntPtr t = SetWindowLongPtr(hwnd, GWL_EXSTYLE, (IntPtr)dwExStyle);
-        UnityEngine.Debug.Log("SetWindowLongPtr=" + t.ToString() + ", error=" + GetLastError());
+        IntPtr oldExStyle = SetWindowLongPtr(hwnd, GWL_EXSTYLE, (IntPtr)dwExStyle);
+        UnityEngine.Debug.Log("SetWindowLongPtr=" + oldExStyle.ToString() + ", error=" + GetLastError());
         HookInfo hookinfo = new HookInfo();
         hookinfo.acceptFiles = acceptFiles;
         hookinfo.newwndproc = new WNDPROC(NewWndProc);
