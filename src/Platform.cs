@@ -68,7 +68,7 @@ public static class Platform
         // The delegate is kept in hookinfos so the garbage collector cannot free it while Windows
         // still calls it as the window procedure.
         hookinfo.oldwndproc = SetWindowLongPtr(hwnd, GWL_WNDPROC, hookinfo.newwndproc);
-        UnityEngine.Debug.Log("oldwndproc=" + (hookinfo.oldwndproc)?.ToString() + ", error=" + GetLastError());
+        UnityEngine.Debug.Log("oldwndproc=" + hookinfo.oldwndproc?.ToString() + ", error=" + GetLastError());
         hookinfos.Add(hwnd, hookinfo);
     }
     public static void UnsetAcceptFile()
@@ -87,7 +87,7 @@ public static class Platform
             // a message for this window without its entry.
             SetWindowLongPtr(hWnd, GWL_WNDPROC, hookinfo.oldwndproc);
             Int64 dwExStyle = GetWindowLongPtr(hWnd, GWL_EXSTYLE).ToInt64();
-            dwExStyle &= ~(WS_EX_ACCEPTFILES);
+            dwExStyle &= ~WS_EX_ACCEPTFILES;
             SetWindowLongPtr(hWnd, GWL_EXSTYLE, (IntPtr)dwExStyle);
             hookinfos.Remove(hWnd);
         }
